@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BravaLor.Datasources.RUS2015.Datasource;
 using BravaLor.Datasources.RUS2015.Events;
 using BravaLor.Datasources.RUS2015.Interface;
 

@@ -1,4 +1,3 @@
-using BravaLor.Datasources.RUS2015.Attributes;
 using BravaLor.Datasources.RUS2015.Exceptions;
 using BravaLor.Datasources.RUS2015.Support;
 using Newtonsoft.Json;
@@ -159,18 +158,18 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
 
                 // The token is part of the query string, so every logged URI passes through
                 // hideToken first.
-                this.fireLog(DatasourceLogLevel.DEBUG, $"Request json data from Uri: {hideToken(builder.Uri)}");
+                this.fireLog(DatasourceLogLevel.Debug, $"Request json data from Uri: {hideToken(builder.Uri)}");
                 var request = WebRequest.Create(builder.Uri) as HttpWebRequest;
                 request.Accept = "application/json";
                 try
                 {
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                    this.fireLog(DatasourceLogLevel.TRACE, $"Response Uri: {hideToken(response.ResponseUri)}");
+                    this.fireLog(DatasourceLogLevel.Trace, $"Response Uri: {hideToken(response.ResponseUri)}");
                     using(StreamReader streamReader = new StreamReader(response.GetResponseStream()))
                     {
                         var responseString = streamReader.ReadToEnd();
-                        this.fireLog(DatasourceLogLevel.TRACE, $"Response from json API: {responseString}");
+                        this.fireLog(DatasourceLogLevel.Trace, $"Response from json API: {responseString}");
 
                         var root = JObject.Parse(responseString);
                         var baseResult = root["response"];
@@ -195,7 +194,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                                     result.Add(data_o);
                                     break;
                                 default:
-                                    this.fireLog(DatasourceLogLevel.ERROR, "Unexpected results from API");
+                                    this.fireLog(DatasourceLogLevel.Error, "Unexpected results from API");
 
                                     var s = $"The ZohoCRM API responds with unexpected results: {baseResult}";
 
@@ -213,19 +212,19 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                             {
                                 // A response with neither result nor error only logs; the empty
                                 // result then counts as a short page and ends the download.
-                                this.fireLog(DatasourceLogLevel.ERROR, string.Format("The ZohoCRM API responds with no results: {0}", baseResult));
+                                this.fireLog(DatasourceLogLevel.Error, string.Format("The ZohoCRM API responds with no results: {0}", baseResult));
                             }
                         }
                     }
                 }
                 catch(WebException ex)
                 {
-                    this.fireLog(DatasourceLogLevel.ERROR, $"WebException: {ex.Message}");
+                    this.fireLog(DatasourceLogLevel.Error, $"WebException: {ex.Message}");
 
                     var httpResponse = ex.Response as HttpWebResponse;
                     if (httpResponse != null)
                     {
-                        this.fireLog(DatasourceLogLevel.ERROR, "HTTP Status Code: " + (int)httpResponse.StatusCode);
+                        this.fireLog(DatasourceLogLevel.Error, "HTTP Status Code: " + (int)httpResponse.StatusCode);
                     }
 
                     switch (ex.Status)

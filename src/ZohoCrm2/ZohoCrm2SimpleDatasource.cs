@@ -1,4 +1,3 @@
-using BravaLor.Datasources.RUS2015.Attributes;
 using BravaLor.Datasources.RUS2015.Events;
 using BravaLor.Datasources.RUS2015.Interface;
 using BravaLor.Datasources.RUS2015.Support;
@@ -237,18 +236,18 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
         {
             return new List<DatasourceField>()
             {
-                new DatasourceField() { Identifier = constIdentifier, FieldLabel = constIdentifier, FieldType = DatasourceFieldType.NUMBER },
-                new DatasourceField() { Identifier = constDisplayName, FieldLabel= constDisplayName, FieldType = DatasourceFieldType.STRING },
-                new DatasourceField() { Identifier = constType,        FieldLabel = constType,        FieldType = DatasourceFieldType.NUMBER },
-                new DatasourceField() { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.PHONE },
-                new DatasourceField() { Identifier = constPhoneLabel,  FieldLabel = constPhoneLabel,  FieldType = DatasourceFieldType.NUMBER},
-                new DatasourceField() { Identifier = constPopUpUri,    FieldLabel = constPopUpUri,    FieldType = DatasourceFieldType.HYPERLINK }
+                new DatasourceField() { Identifier = constIdentifier, FieldLabel = constIdentifier, FieldType = DatasourceFieldType.Number },
+                new DatasourceField() { Identifier = constDisplayName, FieldLabel= constDisplayName, FieldType = DatasourceFieldType.String },
+                new DatasourceField() { Identifier = constType,        FieldLabel = constType,        FieldType = DatasourceFieldType.Number },
+                new DatasourceField() { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.Phone },
+                new DatasourceField() { Identifier = constPhoneLabel,  FieldLabel = constPhoneLabel,  FieldType = DatasourceFieldType.Number},
+                new DatasourceField() { Identifier = constPopUpUri,    FieldLabel = constPopUpUri,    FieldType = DatasourceFieldType.Uri }
             };
         }
 
         private void initializeEndpoint(ZohoCrm2Endpoint ZohoCrmEndpoint)
         {
-            this.fireLog(DatasourceLogLevel.INFO, string.Format("Read data from Endpoint \"{0}\"", ZohoCrmEndpoint.Name));
+            this.fireLog(DatasourceLogLevel.Info, string.Format("Read data from Endpoint \"{0}\"", ZohoCrmEndpoint.Name));
             InitializeZohoCrm(this._settings, ZohoCrmEndpoint);
 
             // Folds the previous endpoint's final progress into the running total; on the first

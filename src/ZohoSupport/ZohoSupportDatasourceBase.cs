@@ -270,5 +270,21 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
 
             return returnData;
         }
+
+        /// <summary>
+        /// True when the text parses as JSON.
+        /// </summary>
+        private static bool IsValidJson(string json)
+        {
+            try
+            {
+                JToken.Parse(json);
+                return true;
+            }
+            catch (JsonReaderException)
+            {
+                return false;
+            }
+        }
     }
 }

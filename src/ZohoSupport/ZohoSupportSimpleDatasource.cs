@@ -152,11 +152,11 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
             return new List<DatasourceField>()
             {
                 new DatasourceField(){Identifier=constIdentifier, FieldLabel=constIdentifier, FieldType= DatasourceFieldType.String},
-                new DatasourceField(){Identifier=constDisplayName, FieldLabel=constDisplayName, FieldType=DatasourceFieldType.TranslatedString},
+                new DatasourceField(){Identifier=constDisplayName, FieldLabel=constDisplayName, FieldType=DatasourceFieldType.LocalizableString},
                 new DatasourceField(){Identifier=constType, FieldLabel=constType, FieldType= DatasourceFieldType.String},
-                new DatasourceField(){Identifier=constPhoneNumber, FieldLabel= constPhoneNumber, FieldType=DatasourceFieldType.PhoneNumber },
+                new DatasourceField(){Identifier=constPhoneNumber, FieldLabel= constPhoneNumber, FieldType=DatasourceFieldType.Phone },
                 new DatasourceField(){Identifier=constPhoneLabel, FieldLabel= constPhoneLabel, FieldType=DatasourceFieldType.String },
-                new DatasourceField(){Identifier=constPopUpUri, FieldLabel=constPopUpUri, FieldType= DatasourceFieldType.Url}
+                new DatasourceField(){Identifier=constPopUpUri, FieldLabel=constPopUpUri, FieldType= DatasourceFieldType.Uri}
             }
             .AsEnumerable();
         }
