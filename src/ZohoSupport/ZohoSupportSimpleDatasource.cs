@@ -74,13 +74,13 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
         protected override IEnumerable<object> DatasourceReadNextData(int Portion)
         {
             // Keeps fetching, across endpoint boundaries, until a full portion is buffered or
-            // reading has ended.
-            while (_data.Count < Portion && !this.FinishedReading)
+            // every endpoint is read.
+            while (_data.Count < Portion && !_endpointsDone)
             {
                 var data = base.ReadNextDataFromZohoSupport(Portion);
                 if (data == null)
                 {
-                    this.FinishedReading = true;
+                    _endpointsDone = true;
                 }
                 else
                 {
@@ -122,15 +122,15 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
             int tmpPortion = Portion;
 
             // Only the last portion may be short; before that, the loop guarantees at least
-            // Portion buffered items.
-            if (_endpointsDone)
+            // Portion buffered items. Reading has finished once every endpoint is read and the
+            // buffer is handed out whole.
+            int tmpCount = _data.Count();
+            if (tmpCount <= Portion)
             {
-                this.FinishedReading = true;
-
-                int tmpCount = _data.Count();
-                if (tmpCount < Portion)
+                tmpPortion = tmpCount;
+                if (_endpointsDone)
                 {
-                    tmpPortion = tmpCount;
+                    this.FinishedReading = true;
                 }
             }
 
