@@ -36,19 +36,12 @@ namespace ZohoServer
             _listener.Start();
             new Thread(() =>
             {
-                while (_listener.IsListening)
+                while (true)
                 {
-                    HttpListenerContext context;
-                    try { context = _listener.GetContext(); }
-                    catch (HttpListenerException) { return; }
+                    HttpListenerContext context = _listener.GetContext();
                     ThreadPool.QueueUserWorkItem(_ => Handle(context));
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            _listener.Stop();
         }
 
         private void Handle(HttpListenerContext Context)
