@@ -138,18 +138,21 @@ namespace ZohoServer
                     new JObject(new JProperty("val", field.Name), new JProperty("content", field.Value))))))).ToList();
             if (rows.Count == 0)
             {
-                return new JObject(new JProperty("response", new JObject(new JProperty("nodata",
-                    new JObject(new JProperty("code", "4422"), new JProperty("message", "There is no data to show")))))).ToString(Newtonsoft.Json.Formatting.None);
+                return Response("nodata", new JObject(new JProperty("code", "4422"), new JProperty("message", "There is no data to show")));
             }
             JToken row = rows.Count == 1 ? (JToken)rows[0] : new JArray(rows);
-            return new JObject(new JProperty("response", new JObject(new JProperty("result",
-                new JObject(new JProperty(Module, new JObject(new JProperty("row", row)))))))).ToString(Newtonsoft.Json.Formatting.None);
+            return Response("result", new JObject(new JProperty(Module, new JObject(new JProperty("row", row)))));
         }
 
         private static string Error(string Code, string Message)
         {
-            return new JObject(new JProperty("response", new JObject(new JProperty("error",
-                new JObject(new JProperty("code", Code), new JProperty("message", Message)))))).ToString(Newtonsoft.Json.Formatting.None);
+            return Response("error", new JObject(new JProperty("code", Code), new JProperty("message", Message)));
+        }
+
+        // {"response":{Key:Value}}, the envelope of every CRM and Support reply.
+        private static string Response(string Key, JToken Value)
+        {
+            return new JObject(new JProperty("response", new JObject(new JProperty(Key, Value)))).ToString(Newtonsoft.Json.Formatting.None);
         }
     }
 }
