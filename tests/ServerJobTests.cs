@@ -36,7 +36,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
             support = new
             {
                 Accounts = Accounts(),
-                Contacts = new[] { new Dictionary<string, string> { ["CONTACTID"] = "C1", ["First Name"] = "Bob", ["Phone"] = "11", ["Mobile"] = "15" } },
+                Contacts = new[] { new Dictionary<string, string> { ["CONTACTID"] = "C1", ["First Name"] = "Bob", ["Last Name"] = "Stone", ["Phone"] = "11", ["Mobile"] = "15" } },
             },
         });
 
@@ -152,7 +152,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
                 .Where(label => !skipEmpty || !string.IsNullOrEmpty((string)row[label]))
                 .Select(label => $"{((JObject)row).Properties().First().Value}|{label}|{row[label]}")));
             Assert.Equal(expected, records.Select(r => $"{r["Identifier"]}|{r["PhoneLabel"]}|{r["PhoneNumber"]}"));
-            Assert.Equal("Bob Stone", records.First(r => (string)r["Identifier"] == "C1")["DisplayName"]);
+            Assert.Equal("Bob Stone", (string)records.First(r => (string)r["Identifier"] == "C1")["DisplayName"]);
             Assert.Contains("log", events);
             Assert.Contains("progress", events);
         }
