@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BravaLor.Datasources.RUS2015.Interface;
+using BravaLor.Datasources.RUS2015.Support;
 using BravaLor.Datasources.Zoho.RUS2015.ZohoCrm;
 using BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2;
 using BravaLor.Datasources.Zoho.RUS2015.ZohoSupport;
@@ -41,6 +42,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.Tests
             Assert.Equal(expected, datasource.Initialize(settings, true));
             Assert.Equal(new[] { "Identifier", "DisplayName", "Type", "PhoneNumber", "PhoneLabel", "PopUpUri" },
                 datasource.AutoCreateFields().Select(f => f.Identifier));
+            Assert.Equal(new[] { DatasourceFieldType.String, DatasourceFieldType.String },
+                datasource.AutoCreateFields().Where(f => f.Identifier == "Type" || f.Identifier == "PhoneLabel").Select(f => f.FieldType));
             Assert.Equal(-1, datasource.GetTotalRecords());
         }
 

@@ -216,7 +216,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm
                 catch (WebException ex)
                 {
                     this.fireLog(DatasourceLogLevel.Warn, String.Format("WebException: {0}", ex.Message));
-                    HttpWebResponse response = ex.Response as HttpWebResponse;
+                    using HttpWebResponse response = ex.Response as HttpWebResponse;
                     if (response != null)
                     {
                         this.fireLog(DatasourceLogLevel.Warn, "HTTP Status Code: " + (int)response.StatusCode);

@@ -221,7 +221,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                 {
                     this.fireLog(DatasourceLogLevel.Error, $"WebException: {ex.Message}");
 
-                    var httpResponse = ex.Response as HttpWebResponse;
+                    using var httpResponse = ex.Response as HttpWebResponse;
                     if (httpResponse != null)
                     {
                         this.fireLog(DatasourceLogLevel.Error, "HTTP Status Code: " + (int)httpResponse.StatusCode);

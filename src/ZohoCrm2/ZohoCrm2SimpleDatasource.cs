@@ -238,9 +238,9 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
             {
                 new DatasourceField() { Identifier = constIdentifier, FieldLabel = constIdentifier, FieldType = DatasourceFieldType.Number },
                 new DatasourceField() { Identifier = constDisplayName, FieldLabel= constDisplayName, FieldType = DatasourceFieldType.String },
-                new DatasourceField() { Identifier = constType,        FieldLabel = constType,        FieldType = DatasourceFieldType.Number },
+                new DatasourceField() { Identifier = constType,        FieldLabel = constType,        FieldType = DatasourceFieldType.String },
                 new DatasourceField() { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.Phone },
-                new DatasourceField() { Identifier = constPhoneLabel,  FieldLabel = constPhoneLabel,  FieldType = DatasourceFieldType.Number},
+                new DatasourceField() { Identifier = constPhoneLabel,  FieldLabel = constPhoneLabel,  FieldType = DatasourceFieldType.String},
                 new DatasourceField() { Identifier = constPopUpUri,    FieldLabel = constPopUpUri,    FieldType = DatasourceFieldType.Uri }
             };
         }

@@ -216,7 +216,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
                 {
                     fireLog(DatasourceLogLevel.Error, String.Format("WebException: {0}", e.Message));
 
-                    var response = e.Response as HttpWebResponse;
+                    using var response = e.Response as HttpWebResponse;
                     if (response != null)
                     {
                         fireLog(DatasourceLogLevel.Error, String.Format("HTTP Status Code: {0}", (int)response.StatusCode));
