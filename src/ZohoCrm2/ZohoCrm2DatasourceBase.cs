@@ -186,19 +186,17 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                                 case JTokenType.Array:
                                     // Each field entry maps its "val" name to its "content" value;
                                     // a repeated field name in one row makes ToDictionary throw.
-                                    var data_r = rows.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
-                                    result.AddRange(data_r);
+                                    var arrayRows = rows.Select(row => row["FL"]).Select(data => data.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
+                                    result.AddRange(arrayRows);
                                     break;
                                 case JTokenType.Object:
-                                    var data_o = rows["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
-                                    result.Add(data_o);
+                                    var singleRow = rows["FL"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
+                                    result.Add(singleRow);
                                     break;
                                 default:
                                     this.fireLog(DatasourceLogLevel.Error, "Unexpected results from API");
 
-                                    var s = $"The ZohoCRM API responds with unexpected results: {baseResult}";
-
-                                    throw new InvalidOperationException(s);
+                                    throw new InvalidOperationException($"The ZohoCRM API responds with unexpected results: {baseResult}");
                             }
                         }
                         else
@@ -255,11 +253,11 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
             }
 
             //Return requested amount
-            var portion = this._unprocessedData.Count;
+            var returnSize = this._unprocessedData.Count;
 
-            if(portion > Portion)
+            if(returnSize > Portion)
             {
-                portion = Portion;
+                returnSize = Portion;
             }
             else
             {
@@ -269,9 +267,9 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                     _finishedReadingEndpoint = true;
             }
 
-            var result2 = this._unprocessedData.GetRange(0, portion);
-            this._unprocessedData.RemoveRange(0, portion);
-            return result2;
+            var returnData = this._unprocessedData.GetRange(0, returnSize);
+            this._unprocessedData.RemoveRange(0, returnSize);
+            return returnData;
         }
 
         /// <summary>

@@ -140,13 +140,13 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                                 if(isValid(recordContactPhone))
                                     this._data.Add(recordContactPhone);
                                 
-                                var recordContactOtherPhone = new ZohoCrmContactSimplePhoneRecord(this._settings.Url, contact, "Home Phone");
+                                var recordContactHomePhone = new ZohoCrmContactSimplePhoneRecord(this._settings.Url, contact, "Home Phone");
+                                if(isValid(recordContactHomePhone))
+                                    this._data.Add(recordContactHomePhone);
+                                
+                                var recordContactOtherPhone = new ZohoCrmContactSimplePhoneRecord(this._settings.Url, contact, "Other Phone");
                                 if(isValid(recordContactOtherPhone))
                                     this._data.Add(recordContactOtherPhone);
-                                
-                                var recordContactOtherPhone2 = new ZohoCrmContactSimplePhoneRecord(this._settings.Url, contact, "Other Phone");
-                                if(isValid(recordContactOtherPhone2))
-                                    this._data.Add(recordContactOtherPhone2);
 
                                 var recordContactFax = new ZohoCrmContactSimplePhoneRecord(this._settings.Url, contact, "Fax");
                                 if(isValid(recordContactFax))
@@ -197,16 +197,16 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoCrm2
                 }
             }
 
-            var portion = this._data.Count;
-            if(portion > Portion)
+            var returnSize = this._data.Count;
+            if(returnSize > Portion)
             {
-                portion = Portion;
+                returnSize = Portion;
             }
             else if (this._endpointsDone)
                 this.FinishedReading = true;
 
-            var result = this._data.GetRange(0, portion);
-            this._data.RemoveRange(0, portion);
+            var result = this._data.GetRange(0, returnSize);
+            this._data.RemoveRange(0, returnSize);
             return result;
         }
 
