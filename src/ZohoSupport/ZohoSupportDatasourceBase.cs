@@ -66,18 +66,16 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
         {
             var request = JsonConvert.DeserializeObject<ZohoGetInfoBase>(JsonDatasourceGetInfoRequest);
 
-            var resource = request.Resource;
-
-            switch (resource)
+            switch (request.Resource)
             {
                 case ZohoGetInfoResource.Info:
                     // Info lists the endpoint names.
                     return Endpoints.Select(e => e.Name).ToArray();
 
                 case ZohoGetInfoResource.CreateToken:
-                    var ctCmd = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
+                    var createTokenRequest = JsonConvert.DeserializeObject<ZohoGetInfoCreateToken>(JsonDatasourceGetInfoRequest);
                     // The token is created for the support API scope.
-                    return base.CreateAuthenticationToken("ZohoSupport/supportapi", ctCmd.Email, ctCmd.Password);
+                    return base.CreateAuthenticationToken("ZohoSupport/supportapi", createTokenRequest.Email, createTokenRequest.Password);
 
                 default:
                     return "Unknown GetInfo request.";
@@ -179,24 +177,24 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
 
                         // A reply without "response" throws a NullReferenceException here; a
                         // missing "result" means no rows.
-                        var response = jsonObject["response"]["result"];
+                        var result = jsonObject["response"]["result"];
 
-                        if (response != null)
+                        if (result != null)
                         {
-                            var resultObject = response[_endpoint.Name]["row"];
+                            var rows = result[_endpoint.Name]["row"];
 
                             // A single row arrives as an object, several rows as an array.
-                            switch (resultObject.Type)
+                            switch (rows.Type)
                             {
                                 case JTokenType.Object:
                                     // Each "fl" entry becomes a pair of field name ("val") and
                                     // value ("content"); a duplicate field name throws.
-                                    var data = resultObject["fl"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
+                                    var data = rows["fl"].ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content"));
                                     newData.Add(data);
                                     break;
                                 case JTokenType.Array:
 
-                                    var dataArray = resultObject
+                                    var dataArray = rows
                                                     .Select(row => row["fl"])
                                                     .Select(fields => fields.ToDictionary(kvp => kvp.Value<string>("val"), kvp => kvp.Value<string>("content")));
                                     newData.AddRange(dataArray);
@@ -251,22 +249,22 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
                 _unprocessedData.AddRange(newData);
             }
 
-            int tmpPortion = Portion;
+            int returnSize = Portion;
 
             int count = _unprocessedData.Count();
             // Equal counts also end the endpoint when downloading is done, so no extra empty call
             // is needed.
             if (count <= Portion)
             {
-                tmpPortion = count;
+                returnSize = count;
                 if (_finishedDownloading)
                 {
                     _finishedReadingEndpoint = true;
                 }
             }
 
-            var returnData = _unprocessedData.GetRange(0, tmpPortion);
-            _unprocessedData.RemoveRange(0, tmpPortion);
+            var returnData = _unprocessedData.GetRange(0, returnSize);
+            _unprocessedData.RemoveRange(0, returnSize);
 
             return returnData;
         }

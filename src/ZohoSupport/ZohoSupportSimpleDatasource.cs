@@ -119,15 +119,15 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
                 }
             }
 
-            int tmpPortion = Portion;
+            int returnSize = Portion;
 
             // Only the last portion may be short; before that, the loop guarantees at least
             // Portion buffered items. Reading has finished once every endpoint is read and the
             // buffer is handed out whole.
-            int tmpCount = _data.Count();
-            if (tmpCount <= Portion)
+            int dataCount = _data.Count();
+            if (dataCount <= Portion)
             {
-                tmpPortion = tmpCount;
+                returnSize = dataCount;
                 if (_endpointsDone)
                 {
                     this.FinishedReading = true;
@@ -136,8 +136,8 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
 
             // Items beyond Portion stay buffered for the next call, e.g. 3 contacts for a portion
             // of 5 give 6 entries, 5 returned and 1 kept.
-            var returnData = _data.GetRange(0, tmpPortion);
-            _data.RemoveRange(0, tmpPortion);
+            var returnData = _data.GetRange(0, returnSize);
+            _data.RemoveRange(0, returnSize);
 
             return returnData;
         }
@@ -157,8 +157,7 @@ namespace BravaLor.Datasources.Zoho.RUS2015.ZohoSupport
                 new DatasourceField(){Identifier=constPhoneNumber, FieldLabel= constPhoneNumber, FieldType=DatasourceFieldType.Phone },
                 new DatasourceField(){Identifier=constPhoneLabel, FieldLabel= constPhoneLabel, FieldType=DatasourceFieldType.String },
                 new DatasourceField(){Identifier=constPopUpUri, FieldLabel=constPopUpUri, FieldType= DatasourceFieldType.Uri}
-            }
-            .AsEnumerable();
+            };
         }
 
         private const string constIdentifier = "Identifier";
